@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using ProjectM;
 using ProjectM.UI;
 using StunShared.UI;
@@ -59,7 +60,7 @@ string command;
 while ((command = Console.ReadLine()) != null)
 {
     string[] words = command.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-    switch (words.Length > 0 ? words[0] : "")
+    switch (words.FirstOrDefault())
     {
         case "player":
             entityManager.SetComponentData(character, new LocalToWorld { Position = new float3(Number(words[1]), 0, Number(words[2])) });
@@ -102,8 +103,5 @@ while ((command = Console.ReadLine()) != null)
         case "quit":
             plugin.Unload();
             return;
-        default:
-            Console.WriteLine("commands: player X Z, track GUID [X Z], untrack, server GUID X Z, menu GUID DISTANCE DIRECTION, combat on|off, gametext TEXT, run SECONDS, quit");
-            break;
     }
 }

@@ -8,8 +8,8 @@ namespace VBloodTracker
 {
     /// <summary>
     /// Rewrites the trail values of the tracking buff that the game gives the local character
-    /// while it tracks a V Blood; the game's trail system reads them each frame. Gated by its own
-    /// settings only, not by Enabled, which switches the HUD line.
+    /// while it tracks a V Blood; the game's trail system reads them each frame. Reads its own
+    /// settings only, not Enabled, which switches the HUD line.
     /// </summary>
     internal static class BloodTrailController
     {

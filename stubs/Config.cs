@@ -50,8 +50,6 @@ namespace BepInEx.Configuration
             {
             }
         }
-
-        public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
     }
 
     public class ConfigEntry<T>(T value, ConfigDescription description) : ConfigEntryBase(typeof(T), value, description)
@@ -112,7 +110,7 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            var lines = _entries.Select(e => (e.Key, Text: e.Value.GetSerializedValue(), Comment: e.Value.Description.Description))
+            var lines = _entries.Select(e => (e.Key, Text: Convert.ToString(e.Value.BoxedValue, CultureInfo.InvariantCulture), Comment: e.Value.Description.Description))
                 .Concat(OrphanedEntries.Select(e => (e.Key, Text: e.Value, Comment: (string)null)));
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             using StreamWriter writer = new StreamWriter(ConfigFilePath);

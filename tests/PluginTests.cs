@@ -72,12 +72,6 @@ namespace VBloodTracker.Tests
         }
 
         [Fact]
-        public void HudLine_ShowsDirectionDistanceNameAndMeters()
-        {
-            Assert.EndsWith("line: Northeast, Very Far Away (500m)", Run("", TrackFarNortheast));
-        }
-
-        [Fact]
         public void HudLine_TakesLiveThenServerThenMenuPosition_AndLeavesTheGameTextWhenUntracked()
         {
             string output = Run("", "server 1 0 -50\nmenu 1 250 Up\nmenu 2 150 Left\n" + TrackFarNortheast

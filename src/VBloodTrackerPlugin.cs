@@ -544,17 +544,17 @@ namespace VBloodTracker
                 }
             }
 
-            string sep = distanceName;
+            string names = distanceName;
             if (!string.IsNullOrEmpty(directionName) && !string.IsNullOrEmpty(distanceName))
             {
-                sep = directionName + ", " + distanceName; // comma instead of space
+                names = directionName + ", " + distanceName; // comma instead of space
             }
             else if (!string.IsNullOrEmpty(directionName))
             {
-                sep = directionName;
+                names = directionName;
             }
 
-            string baseText = sep ?? string.Empty;
+            string baseText = names ?? string.Empty;
             // A distance of 0 omits the meters part.
             if (ConfigShowDistanceMeters.Value && distance > 0)
             {

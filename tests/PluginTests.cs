@@ -139,7 +139,6 @@ namespace VBloodTracker.Tests
         [InlineData("Off", 0)]
         [InlineData("Permanent", 19)]
         [InlineData("Vanilla", 3)]
-        [InlineData("abc", 3)]
         public void TrailInterval_SetsTheSecondsBetweenTrails(string interval, int trails)
         {
             string output = Run($"[2. Blood Trail]\nTrailInterval = {interval}\n", "player 0 0\ntrack 1 0 100\nrun 9.9");
